@@ -165,7 +165,9 @@ namespace WinMouse
                 }
 
                 // 尝试直接从应用程序资源中加载图标
-                this.Startup += (s, args) =>
+                // Startup has already been raised by base.OnStartup and the window is created after
+                // OnStartup returns, so the icon is set when the window is activated.
+                this.Activated += (s, args) =>
                 {
                     if (this.MainWindow != null)
                     {

@@ -8,6 +8,8 @@ using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using QRCoder;
 
+namespace WinMouse.Core.QRCode;
+
 /// <summary>
 /// Finds this machine's private IPv4 address and turns it, with a fixed port, into a pairing QR
 /// code shown in the window.
@@ -61,8 +63,13 @@ public static class QRCodeGenerator
             Port = 8080
         };
         string s = $"{pairingInfo.IpAddress}:{pairingInfo.Port}";
+        return GenerateQRCode(s);
+    }
+
+    public static BitmapImage GenerateQRCode(string content)
+    {
         QRCoder.QRCodeGenerator qrGenerator = new QRCoder.QRCodeGenerator();
-        QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(s, QRCoder.QRCodeGenerator.ECCLevel.Q);
+        QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(content, QRCoder.QRCodeGenerator.ECCLevel.Q);
         BitmapByteQRCode bitmapByteQRCode = new BitmapByteQRCode(qrCodeData);
         byte[] byteGraphic = bitmapByteQRCode.GetGraphic(30);
         BitmapImage bitmapImage = new BitmapImage();

@@ -12,9 +12,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using WinMouse.Core.Localization;
 using System.Windows.Input;
-using WinMouse.Core.MouseCore.WMBoxAction;
 using WinMouse.UI.Converters;
 using WinMouse.Core.Configuration;
+using MouseDevice = WinMouse.Models.MouseDevice;
 
 namespace WinMouse.UI
 {
@@ -402,7 +402,7 @@ namespace WinMouse.UI
         }
 
         /// <summary>
-        /// Tag is bound to the item string, either "zh-CN" or "en-US".
+        /// Tag is bound to the item string, either "zh" or "en".
         /// </summary>
         private void Language_Click(object sender, RoutedEventArgs e)
         {
@@ -428,9 +428,9 @@ namespace WinMouse.UI
         private void UpdateStatusTexts()
         {
             // 手动确保连接状态的值是由LanguageManager管理的应基于NetworkManager的实际状态来更新
-            bool isConnected = _networkManager != null && _viewModel?.ConnectionStatus == "Connected";
-            // Only the exact string "Connected" counts as connected. Null or any other value shows
-            // the not-connected text in red.
+            bool isConnected = _networkManager != null && _viewModel?.ConnectionStatusColor == "Green";
+            // ConnectionStatus is already translated, so the untranslated state is read from
+            // ConnectionStatusColor, which is "Green" only while connected.
             var connectionStatusKey = isConnected ? "Connected" : "NotConnected";
             ConnectionStatus.Text = LanguageManager.Instance.GetString(connectionStatusKey);
             ConnectionStatus.Foreground = isConnected ? Brushes.Green : Brushes.Red;

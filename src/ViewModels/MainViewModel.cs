@@ -19,6 +19,7 @@ using WinMouse.Core.UI;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Timers;
+using MouseDevice = WinMouse.Models.MouseDevice;
 
 namespace WinMouse.ViewModels
 {

@@ -55,7 +55,7 @@ namespace WinMouse.Core.HIDManager
         private bool _isDeviceOpened;
         private bool _disposed;
 
-        private static readonly Dictionary<ushort, string> DeviceNames = new Dictionary<ushort, string>
+        internal static readonly Dictionary<ushort, string> DeviceNames = new Dictionary<ushort, string>
         {
             { 0x7204, "HSK Plus Lite Mouse" },
             { 0x7203, "HSK Plus Lite Mouse" },
@@ -801,6 +801,8 @@ public (int BatteryLevel, bool IsCharging) GetBatteryInfo(MouseDevice device)
         
         HtsBattery battery = new HtsBattery();
         bool success = false;
+        // The driver reads the mouse whose handle it was given last.
+        NativeDriver.SetDeviceHandle(device.Mouse_Handle);
         
         if (device.IsWireless)
         {

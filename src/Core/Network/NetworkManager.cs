@@ -235,6 +235,7 @@ namespace WinMouse.Core.Network
                     _listener.Start();
                     WriteLog($"服务器已启动，监听端口: {DEFAULT_PORT}");
 
+                    CurrentPort = DEFAULT_PORT;
                     OnPortChanged(DEFAULT_PORT);
                 }
 
@@ -1184,6 +1185,10 @@ namespace WinMouse.Core.Network
                     case "set_polling_rate": HandlePollingRateCommand(command); break;
                     case "set_advanced": HandleAdvancedSettingsCommand(command); break;
                     case "factory_reset": HandleFactoryReset(command); break;
+                    default:
+                        if (_commandHandlers.TryGetValue(command.Type, out var handler)) handler(command);
+                        else HandleUnknownCommand(command);
+                        break;
                 }
             }
             catch (Exception ex)
@@ -1601,6 +1606,8 @@ namespace WinMouse.Core.Network
                     command = command.Type
                 };
                 var jsonSettings = new JsonSerializerSettings { Formatting = Newtonsoft.Json.Formatting.Indented };
+                var jsonString = JsonConvert.SerializeObject(response, jsonSettings);
+                BroadcastMessage(jsonString);
                 WriteLog($"发送成功响应: {message}, 命令: {command.Type}");
             }
             catch (Exception ex)
@@ -2077,7 +2084,8 @@ namespace WinMouse.Core.Network
 
         private MouseDevice? GetOrUpdateCurrentDevice(uint rfid, UInt16 pid)
         {
-            var device = DeviceManager.Instance.GetDevices().FirstOrDefault(d => d.RFID == rfid && d.PID == pid);
+            // A PID of 0 (set_lift_off, set_angle and get_status carry only the rfid) matches on the RFID alone.
+            var device = DeviceManager.Instance.GetDevices().FirstOrDefault(d => d.RFID == rfid && (pid == 0 || d.PID == pid));
             if (device != null) WriteLog($"[设备信息] 找到匹配设备 - RFID: 0x{rfid:X8}, PID: 0x{pid:X4}");
             else WriteLog($"[设备信息] 未找到匹配设备 - RFID: 0x{rfid:X8}, PID: 0x{pid:X4}");
             return device;
