@@ -173,16 +173,18 @@ namespace WinMouse.Tests
         }
 
         [Fact]
-        public async Task SetLiftOff_ByRfidAlone_GoesThroughTheHandlerTable()
+        public async Task TableCommands_ByRfidAlone_ReachTheMouse()
         {
             var mouse = Mouse(Wireless);
             await DeviceManager.Instance.SetLiftOff(mouse, 1);
 
             using var phone = new PhoneClient();
-            var response = phone.Command("set_lift_off", new { rfid = Rfid(Wireless), height = 2 });
+            var liftOff = phone.Command("set_lift_off", new { rfid = Rfid(Wireless), height = 2 });
+            var status = phone.Command("get_status", new { rfid = Rfid(Wireless) });
 
-            Assert.True((bool)response["success"]);
+            Assert.True((bool)liftOff["success"]);
             Assert.Equal(2, ReadMouse(mouse).LiftOffHeight);
+            Assert.True((bool)status["success"]);
         }
 
         [Fact]

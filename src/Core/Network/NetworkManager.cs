@@ -1461,7 +1461,7 @@ namespace WinMouse.Core.Network
         {
             try
             {
-                uint rfid = Convert.ToUInt32(command.Parameters["rfid"]);
+                uint rfid = Convert.ToUInt32(command.Parameters["rfid"]?.ToString(), 16);
                 var device = GetOrUpdateCurrentDevice(rfid, 0);
                 if (device != null) { NativeDriver.SetWirelessState(device.IsWireless); HandleSuccessResponse(command, "状态获取成功"); }
                 else HandleErrorResponse(command, "设备不存在");
