@@ -49,7 +49,6 @@ static Mouse mice[MAX_MICE];
 static int mouse_count = -1;
 static int handles[MAX_HANDLES]; /* handle i+1 -> mouse index + 1, 0 when free */
 static intptr_t current_handle;
-static int wireless_state;
 
 static Settings defaults(void)
 {
@@ -142,7 +141,8 @@ void hts_close(intptr_t handle)
 }
 
 void SetDeviceHandle(intptr_t handle) { current_handle = handle; }
-void SetWirelessState(int wireless) { wireless_state = wireless; }
+/* The stand-in reaches every mouse the same way, wired or through a receiver. */
+void SetWirelessState(int wireless) { (void)wireless; }
 
 int hts_get_init(HtsInit *v)
 {
