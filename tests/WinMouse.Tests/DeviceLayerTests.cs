@@ -32,6 +32,12 @@ namespace WinMouse.Tests
                 Assert.Equal(5, d.Config.ValidDPILevels);
             });
             Assert.NotEqual(wireless.RFID, wired.RFID);
+
+            // A fresh read, as the hot-plug path does, gives the mouse's own scroll debounce.
+            var hid = new HIDWrapper();
+            Assert.True(hid.SetWhellDebounce(wired, new HtsDebounce { scrollDebounce = 20, scrollMode = 0x43 }));
+            Assert.True(hid.InitializeDevice(wired));
+            Assert.Equal(("C", 20), (wired.Config.ScrollDebounceMode, wired.Config.ScrollDebounceTime));
         }
 
         [Fact]

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -39,9 +42,13 @@ namespace WinMouse.Tests
             NetworkManager.Instance.ConnectionStatusChanged += handler;
             try
             {
-                using (var phone = new PhoneClient())
+                using (var phone = new TcpClient("127.0.0.1", 8081) { ReceiveTimeout = 5000 })
                 {
-                    Assert.Equal("connected", (string)phone.ReadUntil("server_status")["status"]);
+                    // No byte order mark: the first byte is '{'.
+                    var line = new StreamReader(phone.GetStream(), new UTF8Encoding(false), false).ReadLine();
+                    Assert.StartsWith("{", line);
+                    var status = JObject.Parse(line);
+                    Assert.Equal(("server_status", "connected"), ((string)status["type"], (string)status["status"]));
                 }
                 Assert.True(SpinWait.SpinUntil(() => { lock (changes) return changes.SkipWhile(c => !c).Contains(false); }, 5000));
                 Assert.Equal(8081, NetworkManager.Instance.CurrentPort);
@@ -95,13 +102,15 @@ namespace WinMouse.Tests
             using var phone = new PhoneClient();
             var response = phone.Command("set_dpi", Target(Wireless, new
             {
-                x = 1500, y = 1600, current_level = 7,
-                levels = new[] { new { level = 7, x = 1500, y = 1600 } }
+                x = 1234, y = 1500, current_level = 3,
+                levels = new[] { new { level = 1, x = 500, y = 500 }, new { level = 3, x = 1234, y = 1500 } }
             }));
 
             Assert.True((bool)response["success"]);
             Assert.Contains("device_status", phone.Skipped);
-            Assert.Equal((1500, 1600), DeviceManager.Instance.GetCurrentDPI(Mouse(Wireless)));
+            var mouse = ReadMouse(Mouse(Wireless));
+            Assert.Equal(2, mouse.CurrentDPIIndex);
+            Assert.Equal((500, 500, 1234, 1500), (mouse.DPIStages[0], mouse.DPIStagesY[0], mouse.DPIStages[2], mouse.DPIStagesY[2]));
         }
 
         [Fact]

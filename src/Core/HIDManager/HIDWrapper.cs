@@ -175,6 +175,8 @@ namespace WinMouse.Core.HIDManager
                 CurrentDPIX = dpi.dpis[current],
                 CurrentDPIY = dpi.dpisY[current],
                 Debounce = debounce,
+                ScrollDebounceMode = ((char)debounce.scrollMode).ToString(),
+                ScrollDebounceTime = debounce.scrollDebounce,
                 LiftOffHeight = lod,
                 Angle = angle.angle,
                 PollingRate = rate,
@@ -195,7 +197,7 @@ namespace WinMouse.Core.HIDManager
         }
 
         /// <summary>
-        /// 写入当前挡位的X和Y
+        /// 写入 device.Config 的挡位表，X和Y写入其当前挡位，并设为鼠标的当前挡位
         /// </summary>
         public bool SetDPI(MouseDevice device, int x, int y)
         {
@@ -204,6 +206,13 @@ namespace WinMouse.Core.HIDManager
             {
                 return false;
             }
+            var config = device.Config;
+            for (int i = 0; i < dpi.dpis.Length && i < config.DPIStages.Length; i++)
+            {
+                dpi.dpis[i] = (ushort)config.DPIStages[i];
+                dpi.dpisY[i] = (ushort)config.DPIStagesY[i];
+            }
+            dpi.dpi_cur = config.CurrentDPIIndex + 1;
             dpi.dpis[dpi.dpi_cur - 1] = (ushort)x;
             dpi.dpisY[dpi.dpi_cur - 1] = (ushort)y;
             return NativeDriver.hts_set_get_dpi(false, ref dpi);

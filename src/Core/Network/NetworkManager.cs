@@ -979,7 +979,7 @@ namespace WinMouse.Core.Network
                 {
                     using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(5));
 
-                    using var writer = new StreamWriter(stream, Encoding.UTF8, 1024, true)
+                    using var writer = new StreamWriter(stream, new UTF8Encoding(false), 1024, true)
                     { AutoFlush = true };
 
                     var statusMessage = JsonConvert.SerializeObject(new
@@ -1284,9 +1284,9 @@ namespace WinMouse.Core.Network
                                 }
                             }
 
+                            device.Config.CurrentDPIIndex = currentLevel - 1;
                             if (hid.SetDPI(device, x, y))
                             {
-                                device.Config.CurrentDPIIndex = currentLevel - 1;
                                 device.Config.DPIStages[currentLevel - 1] = x;
                                 device.Config.DPIStagesY[currentLevel - 1] = y;
                                 device.Config.CurrentDPIX = x;
