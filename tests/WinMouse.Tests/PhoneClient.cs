@@ -15,7 +15,7 @@ namespace WinMouse.Tests
     internal sealed class PhoneClient : IDisposable
     {
         private readonly TcpClient _client = new TcpClient();
-        private readonly JsonTextReader _reader;
+        private readonly StreamReader _reader;
 
         /// <summary>
         /// The message types read past by ReadUntil, in order.
@@ -26,7 +26,7 @@ namespace WinMouse.Tests
         {
             _client.Connect("127.0.0.1", 8081);
             _client.ReceiveTimeout = 5000;
-            _reader = new JsonTextReader(new StreamReader(_client.GetStream(), Encoding.UTF8)) { SupportMultipleContent = true };
+            _reader = new StreamReader(_client.GetStream(), Encoding.UTF8);
         }
 
         public void Send(string json)
@@ -37,9 +37,15 @@ namespace WinMouse.Tests
 
         public JObject ReadUntil(string type)
         {
-            while (_reader.Read())
+            // Lines are gathered until they hold a whole object: an indented one spans several.
+            var text = new StringBuilder();
+            for (var line = _reader.ReadLine(); line != null; line = _reader.ReadLine())
             {
-                var message = JObject.Load(_reader);
+                text.AppendLine(line);
+                JObject message;
+                try { message = JObject.Parse(text.ToString()); }
+                catch (JsonReaderException) { continue; }
+                text.Clear();
                 if ((string)message["type"] == type)
                 {
                     return message;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -57,6 +58,25 @@ namespace WinMouse.Tests
             {
                 NetworkManager.Instance.ConnectionStatusChanged -= handler;
             }
+        }
+
+        [Fact]
+        public void SecondPhone_IsServed_WhileTheFirstStaysConnected()
+        {
+            using var first = new PhoneClient();
+            first.Send("{\"type\":\"heartbeat\"}\n");
+            first.ReadUntil("heartbeat_response");
+
+            // Another host: a second loopback address.
+            using var second = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)) { ReceiveTimeout = 5000 };
+            second.Connect("127.0.0.1", 8081);
+            var reader = new StreamReader(second.GetStream());
+            Assert.Equal("server_status", (string)JObject.Parse(reader.ReadLine())["type"]);
+            second.GetStream().Write(Encoding.UTF8.GetBytes("{\"type\":\"heartbeat\"}\n"));
+            Assert.Equal("heartbeat_response", (string)JObject.Parse(reader.ReadLine())["type"]);
+
+            first.Send("{\"type\":\"heartbeat\"}\n");
+            first.ReadUntil("heartbeat_response");
         }
 
         [Fact]

@@ -263,20 +263,22 @@ namespace WinMouse.Core.Network
 
         private async Task AcceptClientsAsync()
         {
-            if (_listener == null || _cts.Token.IsCancellationRequested)
+            // StopServer 取消后会替换 _cts，循环使用启动时的令牌，才能在停止时退出
+            var token = _cts.Token;
+            if (_listener == null || token.IsCancellationRequested)
             {
                 WriteLog("监听器未初始化或已被取消，退出接受客户端循环");
                 return;
             }
 
-            while (!_cts.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
                     if (_listener == null)
                     {
                         WriteLog("监听器为null，跳过本次接受");
-                        await Task.Delay(1000, _cts.Token);
+                        await Task.Delay(1000, token);
                         continue;
                     }
 
@@ -291,7 +293,7 @@ namespace WinMouse.Core.Network
                             {
                                 var ep = client.Client?.RemoteEndPoint as System.Net.IPEndPoint;
                                 WriteLog($"新客户端连接: {ep?.ToString() ?? "未知"}");
-                                await HandleClientAsync(client);
+                                _ = HandleClientAsync(client);
                             }
                             catch (Exception ex)
                             {
@@ -304,7 +306,7 @@ namespace WinMouse.Core.Network
                     {
                         WriteLog("接受客户端连接时发生错误", ex);
                         SafeCloseClient(client);
-                        await Task.Delay(1000, _cts.Token);
+                        await Task.Delay(1000, token);
                     }
                 }
                 catch (OperationCanceledException)
@@ -315,7 +317,7 @@ namespace WinMouse.Core.Network
                 catch (Exception ex)
                 {
                     WriteLog("接受客户端任务发生未预期错误", ex);
-                    await Task.Delay(1000, _cts.Token);
+                    await Task.Delay(1000, token);
                 }
             }
         }
@@ -672,7 +674,8 @@ namespace WinMouse.Core.Network
                 });
                 WriteLog("[发送心跳响应] 数据: " + response);
 
-                var client = _clients.FirstOrDefault(c => c.Client?.RemoteEndPoint?.ToString() == clientKey);
+                TcpClient? client;
+                lock (_clients) { client = _clients.FirstOrDefault(c => c.Client?.RemoteEndPoint?.ToString() == clientKey); }
                 if (client != null)
                 {
                     var stream = client.GetStream();
@@ -686,7 +689,8 @@ namespace WinMouse.Core.Network
             catch (Exception ex)
             {
                 WriteLog($"处理心跳消息时发生错误: {ex.Message}");
-                var client = _clients.FirstOrDefault(c => c.Client?.RemoteEndPoint?.ToString() == clientKey);
+                TcpClient? client;
+                lock (_clients) { client = _clients.FirstOrDefault(c => c.Client?.RemoteEndPoint?.ToString() == clientKey); }
                 if (client != null) CleanupConnection(client);
             }
         }
@@ -706,6 +710,8 @@ namespace WinMouse.Core.Network
 
                 var messageBuffer = new StringBuilder();
                 var buffer = new byte[8192];
+                var decoder = Encoding.UTF8.GetDecoder();
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
                 while (!linkedCts.Token.IsCancellationRequested)
                 {
@@ -784,7 +790,7 @@ namespace WinMouse.Core.Network
 
                         try
                         {
-                            var receivedDataString = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                            var receivedDataString = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                             WriteLog("[接收数据] 从客户端 " + clientKey + " 接收到: " + receivedDataString);
                             messageBuffer.Append(receivedDataString);
 
@@ -1701,7 +1707,9 @@ namespace WinMouse.Core.Network
             int failCount = 0;
             var clientsToRemove = new List<TcpClient>();
 
-            foreach (var client in _clients.ToList())
+            List<TcpClient> clients;
+            lock (_clients) { clients = _clients.ToList(); }
+            foreach (var client in clients)
             {
                 if (client?.Client == null || !client.Connected) { clientsToRemove.Add(client); continue; }
 
@@ -1742,7 +1750,7 @@ namespace WinMouse.Core.Network
                         {
                             if (client != null)
                             {
-                                if (client.GetStream() != null) client.GetStream().Close();
+                                try { if (client.GetStream() != null) client.GetStream().Close(); } catch { }
                                 client.Close();
                                 client.Dispose();
                             }
@@ -2287,7 +2295,9 @@ namespace WinMouse.Core.Network
         {
             try
             {
-                foreach (var client in _clients.ToList())
+                List<TcpClient> clients;
+                lock (_clients) { clients = _clients.ToList(); }
+                foreach (var client in clients)
                 {
                     try
                     {
@@ -2300,7 +2310,7 @@ namespace WinMouse.Core.Network
                             if ((DateTime.Now - lastHeartbeat).TotalMilliseconds > HEART_TIMEOUT)
                             {
                                 WriteLog($"客户端 {clientKey} 心跳超时，断开连接");
-                                try { DisconnectClient(client); UpdateConnectionStatus(false); }
+                                try { DisconnectClient(client); UpdateConnectionStatus(); }
                                 catch (SocketException) { WriteLog($"客户端 {clientKey} 断开连接时发生Socket异常，可能已断开"); }
                                 catch (IOException) { WriteLog($"客户端 {clientKey} 断开连接时发生IO异常，可能已断开"); }
                                 catch (Exception ex) { WriteLog($"断开客户端 {clientKey} 连接时发生错误: {ex.Message}"); }
