@@ -71,6 +71,18 @@ namespace WinMouse.Tests
         }
 
         [Fact]
+        public async Task Disconnect_DropsTheMouseFromTheList_UntilItConnectsAgain()
+        {
+            var mouse = Mouse(0x5917);
+
+            DeviceManager.Instance.DisconnectDevice(mouse);
+            Assert.DoesNotContain(mouse, DeviceManager.Instance.GetDevices());
+
+            Assert.True(await DeviceManager.Instance.ConnectDevice(mouse));
+            Assert.Contains(mouse, DeviceManager.Instance.GetDevices());
+        }
+
+        [Fact]
         public void BadPath_GivesNoHandle_AndNoDebounce()
         {
             var hid = new HIDWrapper();

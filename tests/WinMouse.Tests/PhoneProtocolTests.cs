@@ -163,6 +163,8 @@ namespace WinMouse.Tests
             var bad = phone.Command("set_polling_rate", Target(Wireless, new { rate = 500, lod = 3 }));
 
             Assert.True((bool)ok["success"]);
+            // The config's changes reach the phone as device_status.
+            Assert.Contains("device_status", phone.Skipped);
             var mouse = ReadMouse(Mouse(Wireless));
             Assert.Equal((2000, 7), (mouse.PollingRate, mouse.LiftOffHeight));
             Assert.False((bool)bad["success"]);

@@ -274,11 +274,11 @@ namespace WinMouse.Core.HIDManager
                 Logger.Log(Logger.LogLevel.Info, "创建CancellationTokenSource，超时时间10秒");
                 
                 // 添加超时控制
-                var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 
                 // 使用 HIDWrapper 扫描设备
                 Logger.Log(Logger.LogLevel.Info, $"调用HIDWrapper.ScanDevices开始扫描设备");
-                var scannedDevices = await Task.Run(() => _hidWrapper.ScanDevices(), cts.Token);
+                var scannedDevices = await Task.Run(() => _hidWrapper.ScanDevices(), cts.Token).WithCancellation(cts.Token);
                 Logger.Log(Logger.LogLevel.Info, $"HIDWrapper.ScanDevices耗时: {sw.ElapsedMilliseconds}ms, 返回设备数: {scannedDevices.Count}");
 
                 sw.Restart();
@@ -366,6 +366,8 @@ namespace WinMouse.Core.HIDManager
                     if (!_hidWrapper.InitializeDevice(device))
                     {
                         Logger.Log(Logger.LogLevel.Error, $"设备初始化失败 - PID: 0x{device.PID:X4}");
+                        // 关闭已经打开的HID连接
+                        new HIDWrapper().DisconnectDevice(device);
                         return false;
                     }
                     
@@ -451,7 +453,7 @@ namespace WinMouse.Core.HIDManager
             // 按RFID查找
             lock (MouseDevice.Devices)
             {
-                return MouseDevice.Devices.FirstOrDefault(d => d.RFID == rfid);
+                return MouseDevice.Devices.Where(d => d.RFID == rfid).ElementAtOrDefault(index);
             }
         }
 
@@ -478,7 +480,8 @@ NetworkManager.BroadcastDeviceStatus(device);
 
         private void Device_ConfigChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (sender is MouseDevice device)
+            // 事件的发送者是设备的配置对象，按配置找到所属设备
+            if (GetDevices().FirstOrDefault(d => d.Config == sender) is MouseDevice device)
             {
                 // 保存设备配置
                 SaveDeviceConfig(device);
@@ -492,6 +495,12 @@ NetworkManager.BroadcastDeviceStatus(device);
             if (device != null)
             {
                 device.IsConnected = false;
+
+                // 从已连接设备列表中移除
+                lock (_lock)
+                {
+                    _connectedDevices.Remove(device);
+                }
                 
                 // 取消事件订阅
                 device.DeviceStatusChanged -= Device_StatusChanged;
