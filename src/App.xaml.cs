@@ -130,7 +130,8 @@ namespace WinMouse
                 // Must run before the Logger.Log calls below.
                 Logger.Initialize();
                 
-                // 绑定异常处理
+                // 绑定异常处理（构造函数中可能已经绑定，先解绑，避免同一异常处理两次）
+                this.DispatcherUnhandledException -= App_DispatcherUnhandledException;
                 this.DispatcherUnhandledException += App_DispatcherUnhandledException;
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -50,6 +51,7 @@ namespace WinMouse.ViewModels
         private int _angle;
         private readonly IDispatcher _dispatcher;
         private readonly EventHandler<bool> _connectionStatusChangedHandler;
+        private readonly PropertyChangedEventHandler _languageChangedHandler;
         private string _networkStatus = "Not Started";
         private string _localIP = "";
         private string _connectionStatus = "Not Connected";
@@ -81,6 +83,7 @@ namespace WinMouse.ViewModels
         private DateTime _lastDeviceChangeTime = DateTime.MinValue;
         private const int DEVICE_CHANGE_DEBOUNCE = 500;
         private bool _isProcessingDeviceChange = false;
+        private readonly object _deviceChangeLock = new object();
 
         // P/Invoke声明
         [DllImport("user32.dll")]
@@ -102,8 +105,8 @@ namespace WinMouse.ViewModels
             _dispatcher = dispatcher;
             _devices = new ObservableCollection<MouseDevice>();
 
-            // 语言切换时刷新本地化的状态文本
-            LanguageManager.Instance.PropertyChanged += (s, e) =>
+            // 语言切换时刷新本地化的状态文本（保存处理程序，以便在 Cleanup 中取消订阅）
+            _languageChangedHandler = (s, e) =>
             {
                 if (e.PropertyName == "CurrentLanguage")
                 {
@@ -111,6 +114,7 @@ namespace WinMouse.ViewModels
                     OnPropertyChanged(nameof(NetworkStatus));
                 }
             };
+            LanguageManager.Instance.PropertyChanged += _languageChangedHandler;
 
             _generateQRCodeCommand = new RelayCommand(_ => GenerateQRCode(null), null);
             _refreshDevicesCommand = new RelayCommand(_ =>
@@ -683,13 +687,16 @@ namespace WinMouse.ViewModels
 
         /// <summary>
         /// Both managers are shared singletons, so disposing them here affects every other user.
-        /// The handler is unsubscribed after the manager is disposed.
+        /// The handlers are unsubscribed after the managers are disposed.
         /// </summary>
         public void Cleanup()
         {
             _networkManager.Dispose();
             _deviceManager.Dispose();
             _networkManager.ConnectionStatusChanged -= _connectionStatusChangedHandler;
+            LanguageManager.Instance.PropertyChanged -= _languageChangedHandler;
+            // 关闭直接打开的设备句柄
+            if (_mouseHandle != IntPtr.Zero) { _hidWrapper.CloseDevice(_mouseHandle); _mouseHandle = IntPtr.Zero; }
             _clickTimer?.Stop();
             _clickTimer?.Dispose();
             _clickTimer = null;
@@ -724,7 +731,8 @@ namespace WinMouse.ViewModels
             // Config. Nothing is written to the device.
             await Task.Run(() =>
             {
-                SaveConfig();
+                // 保存失败时保留 SaveConfig 给出的失败信息
+                if (!SaveConfig()) return;
                 _dispatcher?.Invoke(() =>
                 {
                     StatusMessage = "配置已保存";
@@ -732,11 +740,11 @@ namespace WinMouse.ViewModels
             });
         }
 
-        private void SaveConfig()
+        private bool SaveConfig()
         {
             // Writes into Config and assumes it is non-null once the device is connected. A null
-            // Config ends up in the catch.
-            if (SelectedDevice?.IsConnected != true) return;
+            // Config ends up in the catch, and false is returned.
+            if (SelectedDevice?.IsConnected != true) return false;
 
             try
             {
@@ -757,11 +765,13 @@ namespace WinMouse.ViewModels
                 SelectedDevice.Config.Angle = Angle;
 
                 StatusMessage = "配置已保存";
+                return true;
             }
             catch (Exception ex)
             {
                 StatusMessage = $"保存配置失败: {ex.Message}";
                 Logger.Log(Logger.LogLevel.Error, "保存配置失败", ex);
+                return false;
             }
         }
 
@@ -770,7 +780,7 @@ namespace WinMouse.ViewModels
             return SelectedDevice?.IsConnected ?? false;
         }
 
-        private void UpdateDebounce()
+        private async void UpdateDebounce()
         {
             if (SelectedDevice?.IsConnected != true) return;
 
@@ -786,7 +796,7 @@ namespace WinMouse.ViewModels
                 };
 
                 // 异步发送防抖参数到设备
-                Task.Run(async () =>
+                await Task.Run(async () =>
                 {
                     if (await _deviceManager.SetDebounce(SelectedDevice, debounce))
                     {
@@ -810,14 +820,14 @@ namespace WinMouse.ViewModels
             }
         }
 
-        private void UpdateLiftOffHeight()
+        private async void UpdateLiftOffHeight()
         {
             if (SelectedDevice?.IsConnected != true) return;
 
             try
             {
                 // 异步发送抬升高度到设备
-                Task.Run(async () =>
+                await Task.Run(async () =>
                 {
                     // LiftOffHeight is read again when the task runs, not when the edit was made,
                     // so a later edit can be sent twice.
@@ -843,14 +853,14 @@ namespace WinMouse.ViewModels
             }
         }
 
-        private void UpdateAngle()
+        private async void UpdateAngle()
         {
             if (SelectedDevice?.IsConnected != true) return;
 
             try
             {
                 // 异步发送角度到设备
-                Task.Run(async () =>
+                await Task.Run(async () =>
                 {
                     // Angle is read when the task runs, the same as LiftOffHeight above.
                     if (await _deviceManager.SetAngle(SelectedDevice, Angle))
@@ -924,11 +934,14 @@ namespace WinMouse.ViewModels
 
         private async Task RefreshDevicesAsync(IEnumerable<MouseDevice>? devices = null)
         {
-            // A plain bool guards against overlapping refreshes. It is not atomic, so two callers
-            // on different threads can both pass the check. WndProc also reads it to skip messages
-            // while a refresh is running.
-            if (_isProcessingDeviceChange) return;
-            _isProcessingDeviceChange = true;
+            // A bool guards against overlapping refreshes. It is checked and set under a lock, so
+            // only one caller passes. WndProc also reads it to skip messages while a refresh is
+            // running.
+            lock (_deviceChangeLock)
+            {
+                if (_isProcessingDeviceChange) return;
+                _isProcessingDeviceChange = true;
+            }
 
             try
             {
@@ -985,8 +998,8 @@ namespace WinMouse.ViewModels
                     foreach (var device in addedDevices)
                     {
                         // Devices are marked connected and listed before the HID connect is tried.
-                        // A failed ConnectDevice leaves the entry listed as connected, and only
-                        // the initialization failure is logged.
+                        // A failed connect or initialization leaves the entry listed but not
+                        // connected, and only the initialization failure is logged.
                         device.IsConnected = true;
                         Devices.Add(device);
                         if (_hidWrapper.ConnectDevice(device))
@@ -994,7 +1007,12 @@ namespace WinMouse.ViewModels
                             if (!_hidWrapper.InitializeDevice(device))
                             {
                                 Logger.Log(Logger.LogLevel.Error, $"设备初始化失败 - PID: 0x{device.PID:X4}");
+                                device.IsConnected = false;
                             }
+                        }
+                        else
+                        {
+                            device.IsConnected = false;
                         }
                     }
 
@@ -1012,11 +1030,10 @@ namespace WinMouse.ViewModels
                             {
                                 try
                                 {
-                                    // The return value of ConnectDevice is ignored. IsConnected
-                                    // becomes true unless it throws, and no PropertyChanged is
-                                    // raised for IsDeviceConnected or DeviceStatusText here.
-                                    await _deviceManager.ConnectDevice(SelectedDevice);
-                                    SelectedDevice.IsConnected = true;
+                                    // IsConnected follows the result of ConnectDevice, and no
+                                    // PropertyChanged is raised for IsDeviceConnected or
+                                    // DeviceStatusText here.
+                                    SelectedDevice.IsConnected = await _deviceManager.ConnectDevice(SelectedDevice);
                                 }
                                 catch (Exception ex)
                                 {
@@ -1057,12 +1074,15 @@ namespace WinMouse.ViewModels
         /// <summary>
         /// This works the same way as RefreshDevicesAsync but does not open or initialize new
         /// devices through the HID wrapper. It shares the same re-entry flag, so the two never run
-        /// at the same time on one thread.
+        /// at the same time.
         /// </summary>
         private async Task RefreshDevicesNode(IEnumerable<MouseDevice>? devices = null)
         {
-            if (_isProcessingDeviceChange) return;
-            _isProcessingDeviceChange = true;
+            lock (_deviceChangeLock)
+            {
+                if (_isProcessingDeviceChange) return;
+                _isProcessingDeviceChange = true;
+            }
 
             try
             {
@@ -1132,8 +1152,7 @@ namespace WinMouse.ViewModels
                             {
                                 try
                                 {
-                                    await _deviceManager.ConnectDevice(SelectedDevice);
-                                    SelectedDevice.IsConnected = true;
+                                    SelectedDevice.IsConnected = await _deviceManager.ConnectDevice(SelectedDevice);
                                 }
                                 catch (Exception ex)
                                 {
@@ -1371,6 +1390,8 @@ namespace WinMouse.ViewModels
                     _clickTimer?.Dispose();
                     _networkManager?.Dispose();
                     _deviceManager?.Dispose();
+                    LanguageManager.Instance.PropertyChanged -= _languageChangedHandler;
+                    if (_mouseHandle != IntPtr.Zero) { _hidWrapper.CloseDevice(_mouseHandle); _mouseHandle = IntPtr.Zero; }
                 }
 
                 _disposed = true;

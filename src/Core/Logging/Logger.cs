@@ -15,10 +15,9 @@ namespace WinMouse.Core.Logging
             "Logs"
         );
         /// <summary>
-        /// The date is fixed when the class loads, so a process running past midnight keeps writing
-        /// to the first day's file.
+        /// The date is taken at each write, so a process running past midnight starts a new day's file.
         /// </summary>
-        private static readonly string LogFile = Path.Combine(LogFolder, $"winmouse_{DateTime.Now:yyyyMMdd}.log");
+        private static string LogFile => Path.Combine(LogFolder, $"winmouse_{DateTime.Now:yyyyMMdd}.log");
         /// <summary>
         /// Guards only the primary write path; the emergency write in Log runs outside this lock.
         /// </summary>
@@ -123,7 +122,7 @@ namespace WinMouse.Core.Logging
                         {
                             Directory.CreateDirectory(tempFolder);
                         }
-                        // Unlike LogFile, this date is computed per write, so fallback logs do
+                        // Like LogFile, this date is computed per write, so fallback logs also
                         // roll over daily.
                         var tempLogFile = Path.Combine(tempFolder, $"winmouse_{DateTime.Now:yyyyMMdd}.log");
                         File.AppendAllText(tempLogFile, message);
