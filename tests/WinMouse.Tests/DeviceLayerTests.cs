@@ -35,7 +35,7 @@ namespace WinMouse.Tests
 
             // A fresh read, as the hot-plug path does, gives the mouse's own scroll debounce.
             var hid = new HIDWrapper();
-            Assert.True(hid.SetWhellDebounce(wired, new HtsDebounce { scrollDebounce = 20, scrollMode = 0x43 }));
+            Assert.True(hid.SetWheelDebounce(wired, new HtsDebounce { scrollDebounce = 20, scrollMode = 0x43 }));
             Assert.True(hid.InitializeDevice(wired));
             Assert.Equal(("C", 20), (wired.Config.ScrollDebounceMode, wired.Config.ScrollDebounceTime));
         }

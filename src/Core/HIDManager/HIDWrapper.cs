@@ -238,7 +238,7 @@ namespace WinMouse.Core.HIDManager
         /// <summary>
         /// 只写入滚轮防抖的字段，按键字段保持鼠标上的值
         /// </summary>
-        public bool SetWhellDebounce(MouseDevice device, HtsDebounce debounce)
+        public bool SetWheelDebounce(MouseDevice device, HtsDebounce debounce)
         {
             var current = new HtsDebounce();
             if (!SelectDevice(device) || !NativeDriver.hts_set_get_debounce(true, ref current))

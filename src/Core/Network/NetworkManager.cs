@@ -1399,7 +1399,7 @@ namespace WinMouse.Core.Network
 
                     bool success = true;
                     if (!hid.SetDebounce(_currentDevice, debounce)) { WriteLog("[按键防抖设置] 点击防抖设置失败"); success = false; }
-                    if (!hid.SetWhellDebounce(_currentDevice, debounce)) { WriteLog("[滚轮防抖设置] 滚轮防抖设置失败"); success = false; }
+                    if (!hid.SetWheelDebounce(_currentDevice, debounce)) { WriteLog("[滚轮防抖设置] 滚轮防抖设置失败"); success = false; }
 
                     if (success) { _currentDevice.Config.Debounce = debounce; _currentDevice.NotifyConfigChanged(); HandleSuccessResponse(command, "防抖设置成功"); }
                     else HandleErrorResponse(command, "防抖设置失败");
