@@ -21,7 +21,7 @@ namespace WinMouse.Core.HIDManager
         /// <summary>
         /// 调用方设置后，操作使用这个句柄，而不是设备自己的句柄
         /// </summary>
-        public IntPtr device2 = IntPtr.Zero;
+        public IntPtr DirectHandle = IntPtr.Zero;
 
         // 本实例连接的设备，Cleanup 时关闭它们的句柄
         private readonly List<MouseDevice> _connectedDevices = new List<MouseDevice>();
@@ -72,11 +72,11 @@ namespace WinMouse.Core.HIDManager
         }
 
         /// <summary>
-        /// 把本次操作要用的句柄交给驱动：device2 优先，否则用设备自己的句柄
+        /// 把本次操作要用的句柄交给驱动：DirectHandle 优先，否则用设备自己的句柄
         /// </summary>
         private bool SelectDevice(MouseDevice device)
         {
-            var handle = device2 != IntPtr.Zero ? device2 : device.Mouse_Handle;
+            var handle = DirectHandle != IntPtr.Zero ? DirectHandle : device.Mouse_Handle;
             if (handle == IntPtr.Zero)
             {
                 Logger.Log(Logger.LogLevel.Warning, $"[HID] 设备未打开 - PID: 0x{device.PID:X4}");
@@ -312,14 +312,14 @@ namespace WinMouse.Core.HIDManager
         }
 
         /// <summary>
-        /// 关闭本次会使用的句柄：device2 优先，否则关闭并清除设备自己的句柄
+        /// 关闭本次会使用的句柄：DirectHandle 优先，否则关闭并清除设备自己的句柄
         /// </summary>
         public void DisconnectDevice(MouseDevice device)
         {
-            if (device2 != IntPtr.Zero)
+            if (DirectHandle != IntPtr.Zero)
             {
-                CloseDevice(device2);
-                device2 = IntPtr.Zero;
+                CloseDevice(DirectHandle);
+                DirectHandle = IntPtr.Zero;
             }
             else if (device.Mouse_Handle != IntPtr.Zero)
             {

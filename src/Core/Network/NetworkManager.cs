@@ -1269,7 +1269,7 @@ namespace WinMouse.Core.Network
                         NativeDriver.SetWirelessState(device.IsWireless);
                         try
                         {
-                            hid.device2 = handle;
+                            hid.DirectHandle = handle;
                             NativeDriver.SetDeviceHandle(handle);
                             if (command.Parameters.ContainsKey("levels"))
                             {
@@ -1394,7 +1394,7 @@ namespace WinMouse.Core.Network
 
                 try
                 {
-                    hid.device2 = handle;
+                    hid.DirectHandle = handle;
                     NativeDriver.SetDeviceHandle(handle);
 
                     bool success = true;
@@ -2150,7 +2150,7 @@ namespace WinMouse.Core.Network
 
                 try
                 {
-                    hid.device2 = handle;
+                    hid.DirectHandle = handle;
                     NativeDriver.SetDeviceHandle(handle);
                     NativeDriver.SetWirelessState(_currentDevice.IsWireless);
 
@@ -2219,7 +2219,7 @@ namespace WinMouse.Core.Network
                 try
                 {
                     NativeDriver.SetWirelessState(device.IsWireless);
-                    hid.device2 = handle;
+                    hid.DirectHandle = handle;
                     NativeDriver.SetDeviceHandle(handle);
                     bool success = true;
 
@@ -2270,7 +2270,7 @@ namespace WinMouse.Core.Network
 
                 try
                 {
-                    hid.device2 = handle;
+                    hid.DirectHandle = handle;
                     NativeDriver.SetDeviceHandle(handle);
                     var nativeDriver = new NativeDriver();
                     if (nativeDriver.hts_set_default()) { WriteLog($"[恢复出厂] 设备重置成功 - RFID: 0x{rfid:X8}, PID: 0x{pid:X4}"); HandleSuccessResponse(command, "恢复出厂设置成功"); }
