@@ -413,7 +413,7 @@ namespace WinMouse.UI
                 LanguageManager.Instance.CurrentLanguage = language;
                
                 // Saved so the constructor applies this language at the next start.
-                ConfigManager.Instance.Config.Language = (string)language;
+                ConfigManager.Instance.Config.Language = language;
                 ConfigManager.Instance.SaveConfig();
                 // 更新UI中的状态文本
                 UpdateStatusTexts();
@@ -468,42 +468,42 @@ namespace WinMouse.UI
         private void Grid_MouseEnter(object sender, MouseEventArgs e)
         {
             // 获取发送事件的Control
-            Control Control = sender as Control;
-            if (Control != null)
+            Control control = sender as Control;
+            if (control != null)
             {
                 // 设置Control的拖动效果
-                Control.Style = (Style)FindResource("DraggableAreaStyle");
+                control.Style = (Style)FindResource("DraggableAreaStyle");
             }
         }
 
         private void Grid_MouseLeave(object sender, MouseEventArgs e)
         {
             // 当鼠标离开时，还原Control的默认效果
-            Control Control = sender as Control;
-            if (Control != null)
+            Control control = sender as Control;
+            if (control != null)
             {
-                Control.Style = null;
+                control.Style = null;
             }
         }
 
         private void StackPanel_MouseEnter(object sender, MouseEventArgs e)
         {
             // 获取发送事件的Control
-            Control Control = sender as Control;
-            if (Control != null)
+            Control control = sender as Control;
+            if (control != null)
             {
                 // 设置Control的拖动效果
-                Control.Style = (Style)FindResource("DraggableAreaStyle");
+                control.Style = (Style)FindResource("DraggableAreaStyle");
             }
         }
 
         private void StackPanel_MouseLeave(object sender, MouseEventArgs e)
         {
             // 当鼠标离开时，还原Control的默认效果
-            Control Control = sender as Control;
-            if (Control != null)
+            Control control = sender as Control;
+            if (control != null)
             {
-                Control.Style = null;
+                control.Style = null;
             }
         }
     }
