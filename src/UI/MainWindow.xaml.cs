@@ -201,7 +201,7 @@ namespace WinMouse.UI
                     return;
                 }
 
-                int currentPort = port ?? 8081;
+                int currentPort = port ?? NetworkManager.DEFAULT_PORT;
                 string qrContent = $"{localIP}:{currentPort}";
                 Logger.Log(Logger.LogLevel.Debug, $"生成二维码信息: {qrContent}");
 

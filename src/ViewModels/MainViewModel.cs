@@ -52,9 +52,9 @@ namespace WinMouse.ViewModels
         private readonly IDispatcher _dispatcher;
         private readonly EventHandler<bool> _connectionStatusChangedHandler;
         private readonly PropertyChangedEventHandler _languageChangedHandler;
-        private string _networkStatus = "Not Started";
+        private string _networkStatus = STATUS_NOT_STARTED;
         private string _localIP = "";
-        private string _connectionStatus = "Not Connected";
+        private string _connectionStatus = STATUS_NOT_CONNECTED;
         private bool _isInitializing = false;
         private const int DOUBLE_CLICK_INTERVAL = 400; // 双击间隔时间（毫秒）
         private MouseDevice? _lastClickedDevice = null;

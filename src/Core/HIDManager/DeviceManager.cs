@@ -345,7 +345,7 @@ namespace WinMouse.Core.HIDManager
         {
             try
             {
-                Logger.Log(Logger.LogLevel.Info, $"开始连接设备 - VID: 0x33E4, PID: 0x{device.PID:X4}");
+                Logger.Log(Logger.LogLevel.Info, $"开始连接设备 - VID: 0x{device.VID:X4}, PID: 0x{device.PID:X4}");
 
                 // 先建立HID连接
 

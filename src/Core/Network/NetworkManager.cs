@@ -20,7 +20,7 @@ namespace WinMouse.Core.Network
 {
     public class NetworkManager : IDisposable
     {
-        private const int DEFAULT_PORT = 8081;
+        public const int DEFAULT_PORT = 8081;
         private const int SOCKET_TIMEOUT = 15000;
         private const int HEART_INTERVAL = 10000;
         private const int HEART_TIMEOUT = 15000;
@@ -1488,7 +1488,7 @@ namespace WinMouse.Core.Network
                     crc32 = "crc32",
                     devices = devices.Select(d => new
                     {
-                        vid = "0x33E4",
+                        vid = $"0x{d.VID:X4}",
                         pid = $"0x{d.PID:X4}",
                         rfid = $"{d.RFID:X8}",
                         name = d.Name,
@@ -2245,7 +2245,7 @@ namespace WinMouse.Core.Network
             {
                 var devices = DeviceManager.Instance.GetDevices();
                 WriteLog($"[设备列表] 找到 {devices.Count} 个设备");
-                var response = new { type = "dev_list_resp", status = "success", crc32 = "crc32", devices = devices.Select(d => new { vid = "0x33E4", pid = $"0x{d.PID:X4}", rfid = $"{d.RFID:X8}", name = d.Name, status = d.IsConnected ? "online" : "offline", connection = d.IsWireless ? "wireless" : "wired" }).ToList() };
+                var response = new { type = "dev_list_resp", status = "success", crc32 = "crc32", devices = devices.Select(d => new { vid = $"0x{d.VID:X4}", pid = $"0x{d.PID:X4}", rfid = $"{d.RFID:X8}", name = d.Name, status = d.IsConnected ? "online" : "offline", connection = d.IsWireless ? "wireless" : "wired" }).ToList() };
                 BroadcastMessage(JsonConvert.SerializeObject(response)); WriteLog("[设备列表] 已广播设备列表更新");
             }
             catch (Exception ex) { WriteLog($"[错误] 广播设备列表失败: {ex.Message}"); }
