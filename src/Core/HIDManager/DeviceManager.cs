@@ -355,8 +355,7 @@ namespace WinMouse.Core.HIDManager
                     if (device.IsWireless)
                     {
                         // 检查设备是否在休眠状态
-                        int state = 1;
-                        if (_hidWrapper.GetConnectState(device, out state))
+                        if (_hidWrapper.GetConnectState(device, out int state))
                         {
                             device.IsSleeping = state == 0;
                         }
@@ -809,7 +808,6 @@ public (int BatteryLevel, bool IsCharging) GetBatteryInfo(MouseDevice device)
         }
         
         HtsBattery battery = new HtsBattery();
-        bool success = false;
         // The driver reads the mouse whose handle it was given last.
         NativeDriver.SetDeviceHandle(device.Mouse_Handle);
         
@@ -822,7 +820,6 @@ public (int BatteryLevel, bool IsCharging) GetBatteryInfo(MouseDevice device)
                 // Any nonzero charging value counts as charging, while the log text checks for
                 // exactly 1.
                 device.IsCharging = battery.charging != 0;
-                success = true;
                 
                 Logger.Log(Logger.LogLevel.Info, 
                     $"电池状态: {(battery.charging == 1 ? "充电中" : "未充电")}, " +
@@ -841,7 +838,6 @@ public (int BatteryLevel, bool IsCharging) GetBatteryInfo(MouseDevice device)
             {
                 device.BatteryLevel = battery.percent;
                 device.IsCharging = battery.charging != 0;
-                success = true;
                 
                 Logger.Log(Logger.LogLevel.Info, 
                     $"电池状态: {(battery.charging == 1 ? "充电中" : "未充电")}, " +
@@ -854,8 +850,7 @@ public (int BatteryLevel, bool IsCharging) GetBatteryInfo(MouseDevice device)
             }
         }
         
-        // By this point success is always true, because each failed branch has already returned.
-        return success ? (battery.percent, battery.charging != 0) : (0, false);
+        return (battery.percent, battery.charging != 0);
     }
     catch (Exception ex)
     {

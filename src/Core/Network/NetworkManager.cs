@@ -656,7 +656,6 @@ namespace WinMouse.Core.Network
         {
             try
             {
-                heartbeatData.ToObject<Dictionary<string, object>>();
                 WriteLog($"收到心跳消息 - 客户端: {clientKey}, 时间: {DateTime.Now:HH:mm:ss.fff}");
                 OnConnectionStatusChanged(true);
 
@@ -1068,9 +1067,7 @@ namespace WinMouse.Core.Network
                 switch (type)
                 {
                     case "command":
-                        var cmdObj = jsonMessage["command"];
-                        string? commandType = cmdObj == null ? null : cmdObj.ToString();
-                        string cmdKey = commandType ?? "";
+                        string cmdKey = jsonMessage["command"]?.ToString() ?? "";
                         if (string.IsNullOrEmpty(cmdKey)) { WriteLog("命令消息格式错误: " + line); return; }
                         var command = new NetworkCommand(cmdKey) { Parameters = parameters, Client = client };
                         WriteLog("[命令处理] 准备处理命令: " + cmdKey);
@@ -2199,7 +2196,7 @@ namespace WinMouse.Core.Network
 
                 if (!bool.TryParse(command.Parameters["ms_enabled"]?.ToString(), out bool msEnabled)) { WriteLog("[高级设置] Motion Sync 参数无效"); HandleErrorResponse(command, "Motion Sync 参数无效"); return; }
                 if (!int.TryParse(command.Parameters["sleep_time"]?.ToString(), out int sleepTime)) { WriteLog("[高级设置] 休眠时间参数无效"); HandleErrorResponse(command, "休眠时间参数无效"); return; }
-                int sensorAngle = 0; if (!int.TryParse(command.Parameters["sensor_angle"]?.ToString(), out sensorAngle)) { WriteLog("[高级设置] 传感器角度参数无效"); HandleErrorResponse(command, "传感器角度参数无效"); return; }
+                if (!int.TryParse(command.Parameters["sensor_angle"]?.ToString(), out int sensorAngle)) { WriteLog("[高级设置] 传感器角度参数无效"); HandleErrorResponse(command, "传感器角度参数无效"); return; }
                 if (!bool.TryParse(command.Parameters["line_correction"]?.ToString() , out bool lineCorrection)) { WriteLog("[高级设置] 直线校准参数无效"); HandleErrorResponse(command, "直线校准参数无效"); return; }
 
                 uint rfid;
