@@ -19,7 +19,6 @@ namespace WinMouse.Models
             Wireless = 1
         }
 
-        // 添加连接模式相关属性
         private ConnectionModeType _connectionMode;
         private bool _isWireless;
         private bool _isConnected;
@@ -28,7 +27,7 @@ namespace WinMouse.Models
         private string? _version;
         private string? _sensorInfo;
 
-        // 添加电池相关字段
+        // 电池相关字段
         private int _batteryLevel;
         private bool _isCharging;
         private bool _isSleeping;

@@ -319,7 +319,7 @@ namespace WinMouse.UI
         }
 
 
-        // 添加标题栏按钮事件处理
+        // 标题栏按钮事件处理
         private void MinimizeButton_Click(object sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;

@@ -79,7 +79,7 @@ namespace WinMouse.ViewModels
         private ushort _lastFoundPID = 0;  // 最后找到的PID
         private bool _isInterface2Found = false;  // 是否立即找到了接口2设备
 
-        // 添加防抖变量
+        // 设备变更防抖变量
         private DateTime _lastDeviceChangeTime = DateTime.MinValue;
         private const int DEVICE_CHANGE_DEBOUNCE = 500;
         private bool _isProcessingDeviceChange = false;
@@ -89,7 +89,7 @@ namespace WinMouse.ViewModels
         [DllImport("user32.dll")]
         private static extern int GetDoubleClickTime();
 
-        // 添加状态常量
+        // 状态常量
         private const string STATUS_STARTED = "Started";
         private const string STATUS_NOT_STARTED = "Not Started";
         private const string STATUS_CONNECTED = "Connected";
@@ -205,7 +205,7 @@ namespace WinMouse.ViewModels
             set => SetProperty(ref _networkStatus, value);
         }
 
-        // 添加网络状态颜色属性
+        // 网络状态颜色属性
         public string NetworkStatusColor => _networkStatus == STATUS_STARTED ? "Green" : "Red";
 
         public string LocalIP
@@ -214,7 +214,6 @@ namespace WinMouse.ViewModels
             set => SetProperty(ref _localIP, value);
         }
 
-        // 修改连接状态属性的实现
         public string ConnectionStatus
         {
             // As with NetworkStatus, comparisons use the raw constant in _connectionStatus, never
@@ -232,7 +231,7 @@ namespace WinMouse.ViewModels
             }
         }
 
-        // 添加获取颜色的属性
+        // 连接状态颜色属性
         public string ConnectionStatusColor => _connectionStatus == STATUS_CONNECTED ? "Green" : "Red";
 
         public string DeviceStatusText
@@ -498,7 +497,7 @@ namespace WinMouse.ViewModels
             set => SetProperty(ref _debounceInfo, value);
         }
 
-        // 添加新方法用于在应用程序启动时启动网络服务
+        // 在应用程序启动时启动网络服务
         public async Task StartNetworkService()
         {
             try
@@ -908,7 +907,7 @@ namespace WinMouse.ViewModels
             }
         }
 
-        // 添加一个方法来更新命令状态
+        // 更新命令状态
         private void UpdateCommandStates()
         {
             Logger.Log(Logger.LogLevel.Debug, "开始更新命令状态");
