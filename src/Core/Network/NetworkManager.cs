@@ -652,7 +652,7 @@ namespace WinMouse.Core.Network
             }
         }
 
-        private void HandleHeartbeat(string clientKey, JToken heartbeatData)
+        private void HandleHeartbeat(string clientKey)
         {
             try
             {
@@ -1076,7 +1076,7 @@ namespace WinMouse.Core.Network
 
                     case "heartbeat":
                         WriteLog("[心跳] 收到心跳消息");
-                        HandleHeartbeat(clientKey, jsonMessage);
+                        HandleHeartbeat(clientKey);
                         break;
 
                     case "dev_list_req":
